@@ -29,6 +29,27 @@ namespace rssWeave.Tests
             Assert.Equal(new[] { "A1", "A2", "B1" }, channel.Elements("item").Select(item => (string)item.Element("title")));
         }
 
+        [Fact]
+        public void FailedUpdateWarnsOfAnEmptySourceLogsAnErrorAndServesNoFeed()
+        {
+            using var run = new ProgramRun(10, ("empty.xml", Feed()), ("missing.xml", null));
+            run.WaitFor(() => run.Lines.Any(line => line.StartsWith("ERROR")));
+
+            Assert.Contains(run.Lines, line => line.StartsWith("WARN") && line.Contains("No results found for " + run.SourceUrl + "empty.xml"));
+            Assert.Equal(HttpStatusCode.NotFound, run.Get().Item1);
+        }
+
+        [Fact]
+        public void MissingSettingsLogsFatalAndExitsNonZero()
+        {
+            using var run = new ProgramRun(null);
+            run.WaitFor(() => run.Process.HasExited);
+            run.Process.WaitForExit();
+
+            Assert.NotEqual(0, run.Process.ExitCode);
+            Assert.Contains(run.Lines, line => line.StartsWith("FATAL"));
+        }
+
         static string Feed(params string[] titles) =>
             new XElement("rss", new XAttribute("version", "2.0"),
                 new XElement("channel", new XElement("title", "source"),
