@@ -36,7 +36,7 @@ namespace rssWeave.Tests
             run.WaitFor(() => run.Lines.Any(line => line.StartsWith("ERROR")));
 
             Assert.Contains(run.Lines, line => line.StartsWith("WARN") && line.Contains("No results found for " + run.SourceUrl + "empty.xml"));
-            Assert.Equal(HttpStatusCode.NotFound, run.Get().Item1);
+            Assert.Equal(HttpStatusCode.NotFound, run.Get().Status);
         }
 
         [Fact]
@@ -104,7 +104,7 @@ namespace rssWeave.Tests
         }
 
         /// <summary>GETs the settings' url, retrying until the program listens.</summary>
-        public (HttpStatusCode, string) Get()
+        public (HttpStatusCode Status, string Body) Get()
         {
             using var client = new HttpClient();
             HttpResponseMessage response = null;
