@@ -88,8 +88,9 @@ namespace rssWeave.Tests
             new Thread(() => Serve(feeds.ToDictionary(feed => "/" + feed.Name, feed => feed.Body))) { IsBackground = true }.Start();
 
             Process = new Process { StartInfo = new ProcessStartInfo("dotnet", "rssWeave.dll") { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true } };
-            Process.OutputDataReceived += (_, e) => { lock (lines) if (e.Data != null) lines.Add(e.Data); };
-            Process.ErrorDataReceived += (_, e) => { lock (lines) if (e.Data != null) lines.Add(e.Data); };
+            DataReceivedEventHandler collect = (_, e) => { lock (lines) if (e.Data != null) lines.Add(e.Data); };
+            Process.OutputDataReceived += collect;
+            Process.ErrorDataReceived += collect;
             Process.Start();
             Process.BeginOutputReadLine();
             Process.BeginErrorReadLine();
