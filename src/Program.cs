@@ -168,9 +168,6 @@ namespace rssWeave
                             HttpListenerRequest request = context.Request;
                             HttpListenerResponse response = context.Response;
                             
-                            // since the client is requesting the file, need to push back our timer to prevent racing
-                            rssUpdateTimer.Change(settings.refreshDelay * 1000, settings.refreshDelay * 1000);
-                            
                             log.Info("Serving HTTP request for RSS feed");
                             
                             try
@@ -195,6 +192,7 @@ namespace rssWeave
                     finally
                     {
                         listener.Stop();
+                        GC.KeepAlive(rssUpdateTimer);
                     }
                 }
             }

@@ -27,6 +27,10 @@ namespace rssWeave.Tests
             Assert.Equal("rssWeave Feed", (string)channel.Element("title"));
             Assert.Equal(run.Url, (string)channel.Element("link"));
             Assert.Equal(new[] { "A1", "A2", "B1" }, channel.Elements("item").Select(item => (string)item.Element("title")));
+
+            // Requests more often than refreshDelay don't hold the next update back.
+            run.Feeds["/b.xml"] = Feed("B2");
+            run.WaitFor(() => run.Get().Body.Contains("B2"));
         }
 
         [Fact]
@@ -58,7 +62,8 @@ namespace rssWeave.Tests
 
     /// <summary>
     /// Runs the built program as its users do, with `dotnet rssWeave.dll` in a fresh folder, and
-    /// serves the given source feeds (a null body answers 404) from this test's own listener.
+    /// serves the given source feeds (a null body answers 404) from this test's own listener. The
+    /// program updates every second.
     /// </summary>
     sealed class ProgramRun : IDisposable
     {
@@ -68,6 +73,7 @@ namespace rssWeave.Tests
         public readonly Process Process;
         readonly HttpListener sources = new HttpListener();
         readonly List<string> lines = new List<string>();
+        public readonly Dictionary<string, string> Feeds;
 
         /// <param name="sourceFeedLimit">null leaves the folder without rssWeaveSettings.xml</param>
         public ProgramRun(long? sourceFeedLimit, params (string Name, string Body)[] feeds)
@@ -81,11 +87,12 @@ namespace rssWeave.Tests
             if (sourceFeedLimit != null)
                 new XElement("rssWeave", new XElement("url", Url),
                     new XElement("feeds", feeds.Select(feed => new XElement("feed", SourceUrl + feed.Name))),
-                    new XElement("refreshDelay", 300), new XElement("sourceFeedLimit", sourceFeedLimit)).Save(settings);
+                    new XElement("refreshDelay", 1), new XElement("sourceFeedLimit", sourceFeedLimit)).Save(settings);
 
             sources.Prefixes.Add(SourceUrl);
             sources.Start();
-            new Thread(() => Serve(feeds.ToDictionary(feed => "/" + feed.Name, feed => feed.Body))) { IsBackground = true }.Start();
+            Feeds = feeds.ToDictionary(feed => "/" + feed.Name, feed => feed.Body);
+            new Thread(() => Serve(Feeds)) { IsBackground = true }.Start();
 
             Process = new Process { StartInfo = new ProcessStartInfo("dotnet", "rssWeave.dll") { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true } };
             DataReceivedEventHandler collect = (_, e) => { lock (lines) if (e.Data != null) lines.Add(e.Data); };
