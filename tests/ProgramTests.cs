@@ -92,7 +92,7 @@ namespace rssWeave.Tests
             sources.Prefixes.Add(SourceUrl);
             sources.Start();
             Feeds = feeds.ToDictionary(feed => "/" + feed.Name, feed => feed.Body);
-            new Thread(() => Serve(Feeds)) { IsBackground = true }.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
 
             Process = new Process { StartInfo = new ProcessStartInfo("dotnet", "rssWeave.dll") { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true } };
             DataReceivedEventHandler collect = (_, e) => { lock (lines) if (e.Data != null) lines.Add(e.Data); };
@@ -123,12 +123,12 @@ namespace rssWeave.Tests
             return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
         }
 
-        void Serve(Dictionary<string, string> bodies)
+        void Serve()
         {
             try {
                 while (true) {
                     HttpListenerContext context = sources.GetContext();
-                    if (bodies.TryGetValue(context.Request.Url.AbsolutePath, out string body) && body != null)
+                    if (Feeds.TryGetValue(context.Request.Url.AbsolutePath, out string body) && body != null)
                         context.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(body));
                     else
                         context.Response.StatusCode = 404;
