@@ -165,7 +165,6 @@ namespace rssWeave
                         while (true)
                         {
                             HttpListenerContext context = listener.GetContext();
-                            HttpListenerRequest request = context.Request;
                             HttpListenerResponse response = context.Response;
                             
                             log.Info("Serving HTTP request for RSS feed");
