@@ -126,7 +126,7 @@ namespace rssWeave
                     // Only this write and the HTTP read touch the file, both under _lock, so a
                     // client never gets a half-written feed. FileMode.Create truncates the old
                     // file first.
-                    using (FileStream stream = new FileStream(Path.Combine(Directory.GetParent(System.Reflection.Assembly.GetEntryAssembly().Location).FullName, FILENAME), FileMode.Create)) {
+                    using (FileStream stream = new FileStream(Path.Combine(Directory.GetParent(Assembly.GetEntryAssembly().Location).FullName, FILENAME), FileMode.Create)) {
                         serializer.Serialize(stream, merged);
                     }
                 }
@@ -174,7 +174,7 @@ namespace rssWeave
                                 lock (_lock) {
                                     // Throws if no update has written the file yet, which the
                                     // catch below turns into a 404.
-                                    using (FileStream stream = new FileStream(Path.Combine(Directory.GetParent(System.Reflection.Assembly.GetEntryAssembly().Location).FullName, FILENAME), FileMode.Open)) {
+                                    using (FileStream stream = new FileStream(Path.Combine(Directory.GetParent(Assembly.GetEntryAssembly().Location).FullName, FILENAME), FileMode.Open)) {
                                         response.ContentLength64 = stream.Length;
                                         stream.CopyTo(response.OutputStream);
                                         response.OutputStream.Close();
@@ -207,7 +207,7 @@ namespace rssWeave
         /// Main logs it as fatal.
         /// </summary>
         static RssWeaveSettings ReadSettings() {
-            using(StreamReader reader = new StreamReader(Path.Combine(Directory.GetParent(System.Reflection.Assembly.GetEntryAssembly().Location).FullName, SETTINGS_FILENAME)))
+            using(StreamReader reader = new StreamReader(Path.Combine(Directory.GetParent(Assembly.GetEntryAssembly().Location).FullName, SETTINGS_FILENAME)))
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(RssWeaveSettings));
                 return (RssWeaveSettings)serializer.Deserialize(reader);   
